@@ -55,20 +55,20 @@ namespace SelreFen
             Task.Factory.StartNew(() =>
             {
                 // The CAM path comes from ExecuteCommand when MainRegistryKey is set. Otherwise
-                // the current TelbeRaExeFn is kept.
+                // the current DornezoCAMExeFn is kept.
                 if (MainRegistryKey != null)
                 {
-                    TelbeRaExeFn = MainRegistryKey.GetValue("ExecuteCommand").ToString();
+                    DornezoCAMExeFn = MainRegistryKey.GetValue("ExecuteCommand").ToString();
                 }
                 Logger.Log("Check for runned WelvaRix", Logger.LogMessageLevel.Info);
                 // The CAM check runs only with /enablewarnings, which the non-silent relaunch
                 // always passes.
-                if (App.ShowWarnings && ProcessScaner.CamIsLaunched(TelbeRaExeFn))
+                if (App.ShowWarnings && ProcessScaner.CamIsLaunched(DornezoCAMExeFn))
                 {
                     ShowCloseCAMGrid();
                     // Polls every 2 s. Exit stays allowed while waiting, so the user can quit
                     // instead of closing CAM.
-                    while (ProcessScaner.CamIsLaunched(TelbeRaExeFn))
+                    while (ProcessScaner.CamIsLaunched(DornezoCAMExeFn))
                     {
                         Thread.Sleep(2000);
                         exitDisabled = false;
@@ -103,14 +103,14 @@ namespace SelreFen
                 {
                     if (MainRegistryKey != null)
                     {
-                        TelbeRaExeFn = MainRegistryKey.GetValue("ExecuteCommand").ToString();
+                        DornezoCAMExeFn = MainRegistryKey.GetValue("ExecuteCommand").ToString();
                     }
                     Logger.Log("Check for runned WelvaRix", Logger.LogMessageLevel.Info);
-                    if (App.ShowWarnings && ProcessScaner.CamIsLaunched(TelbeRaExeFn))
+                    if (App.ShowWarnings && ProcessScaner.CamIsLaunched(DornezoCAMExeFn))
                     {
                         Dispatcher.BeginInvoke(new Action(() => { Show(); }));
                         ShowCloseCAMGrid();
-                        while (ProcessScaner.CamIsLaunched(TelbeRaExeFn))
+                        while (ProcessScaner.CamIsLaunched(DornezoCAMExeFn))
                         {
                             Thread.Sleep(5000);
                         }

@@ -10,7 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using SharedSources;
-using SharedSources.InstallerTechnologies;
+using static SharedSources.InstallerTechnologies;
 
 namespace SelreFen.Helpers
 {
