@@ -84,6 +84,7 @@ public class RegistryTests : ConstantsScope
     public void MsiGUIDChecker_FindsTheProductUnderItsPackedGuid()
     {
         const string packed = @"Installer\Products\87654321DCBA10FE32547698BADCFE10";
+        bool installerExisted = Registry.ClassesRoot.OpenSubKey("Installer") != null;
         Registry.ClassesRoot.CreateSubKey(packed).Close();
         try
         {
@@ -94,7 +95,7 @@ public class RegistryTests : ConstantsScope
         }
         finally
         {
-            Registry.ClassesRoot.DeleteSubKey(packed);
+            Registry.ClassesRoot.DeleteSubKeyTree(installerExisted ? packed : "Installer");
         }
     }
 

@@ -7,6 +7,7 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
+using INIFileParser;
 
 namespace EvreRix.Helpers {
     /// <summary>

@@ -1,6 +1,6 @@
 using MahApps.Metro.Controls;
 using SharedSources;
-using SharedSources.InstallerTechnologies;
+using static SharedSources.InstallerTechnologies;
 using SharpVectors.Converters;
 using EvreRix.Helpers;
 using EvreRix.Helpers.FileSystem;
@@ -27,6 +27,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using IWshRuntimeLibrary;
+using INIFileParser;
 
 namespace EvreRix.Pages
 {
@@ -576,7 +577,7 @@ namespace EvreRix.Pages
                         var startInfo = new ProcessStartInfo
                         {
                             FileName = rm.Filename,
-                            Arguments = RegistryHelper.GetCommandLine(PublicConstants.InstallationFolder, rm.InstallerTechnology, PublicConstants.Duid, InstallLogWriteAllowed: false, LogFilePath: tempModLogPath),
+                            Arguments = RegistryHelper.GetCommandLine(PublicConstants.InstallationFolder, rm.InstallerTechnology, PublicConstants.Duid, IsSystemComponent: false, LogFn: tempModLogPath),
                             UseShellExecute = false,
                             CreateNoWindow = true,
                         };
@@ -638,7 +639,7 @@ namespace EvreRix.Pages
                             {
                                 if (File.Exists(tempModLogPath))
                                 {
-                                    Logger.IncludeLogFile(tempModLogPath, writeExtendedLogs: App.ExtendedLogs);
+                                    Logger.IncludeLogFile(tempModLogPath, full: App.ExtendedLogs);
                                     File.Delete(tempModLogPath);
                                 }
                             }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Windows;
 using EvreRix.Models;
 using EvreRix.Helpers.Web;
+using INIFileParser;
 
 namespace EvreRix.Helpers.Modules
 {
