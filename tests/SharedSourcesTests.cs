@@ -29,6 +29,10 @@ public class SharedSourcesTests : ConstantsScope
         Assert.Equal("DornezoCAM NB", PublicConstants.ShortName);
         Assert.Equal("DornezoCAM Tech", PublicConstants.CompanyName);
         Assert.Equal("beta", PublicConstants.Vis_Edition);
+        string logo = InstallerManifestHelper.LoadParamFromManifest(InstallerManifestHelper.InstallerImagesSection, InstallerManifestHelper.LogoImageKey, "");
+        Assert.StartsWith("pack://application:,,,/EvreRix;component/", logo);
+        Assert.Equal("1", InstallerManifestHelper.LoadParamFromManifest(InstallerManifestHelper.InstallerImagesSection, InstallerManifestHelper.SlidesCountKey, "0"));
+        Assert.Equal(logo, InstallerManifestHelper.LoadParamFromManifest(InstallerManifestHelper.SlideSection + 1, InstallerManifestHelper.SlideImageKey, ""));
 
         PublicConstants.LoadManifestParams("[Header]\nShortName=Robot\nBuild=release\nDuid=\nCamVersion=18\n[Visualization]\nProductName=Robot CAM\n");
         Assert.Equal(Builds.Types.Release, PublicConstants.Build);

@@ -4,6 +4,7 @@ using EvreRix.Helpers.Modules;
 using EvreRix.Helpers.Web;
 using EvreRix.Models;
 using EvreRix.Models.DornezoServerApi;
+using EvreRix.Models.Slider;
 using EvreRix.Models.TaskBar;
 using System;
 using System.Collections.Generic;
@@ -68,6 +69,7 @@ namespace EvreRix
         {
             Logger.Log("Started Installer", Logger.LogMessageLevel.Info);
             PublicConstants.LoadManifestParams(EvreRix.Properties.Resources.InstallerManifest);
+            LoadInstallerImages();
             CheckArgs(e.Args);
             SCModifierHelper.InitSCModifier(EvreRix.Properties.Resources.SCModifier_DornezoCAM17);
 
@@ -182,6 +184,38 @@ namespace EvreRix
                 {
                     Logger.Error(e);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The slides of the install page and the logo, from the manifest's [InstallerImages]
+        /// section and its "Slide" + N sections. Image values are absolute URIs.
+        /// </summary>
+        static void LoadInstallerImages()
+        {
+            try
+            {
+                if (!InstallerManifestHelper.SectionExists(InstallerManifestHelper.InstallerImagesSection))
+                    return;
+                int slidesCount = int.Parse(InstallerManifestHelper.LoadParamFromManifest(InstallerManifestHelper.InstallerImagesSection, InstallerManifestHelper.SlidesCountKey, "0"));
+                for (int i = 1; i <= slidesCount; i++)
+                {
+                    string section = InstallerManifestHelper.SlideSection + i;
+                    string image = InstallerManifestHelper.LoadParamFromManifest(section, InstallerManifestHelper.SlideImageKey, "");
+                    Pages.Install.customSlider.Slides.Add(new Slide(new Uri(image),
+                        InstallerManifestHelper.LoadParamFromManifest(section, InstallerManifestHelper.SlideHeaderKey, ""),
+                        InstallerManifestHelper.LoadParamFromManifest(section, InstallerManifestHelper.SlideDescriptionKey, ""),
+                        InstallerManifestHelper.LoadParamFromManifest(section, InstallerManifestHelper.SlideLinkKey, ""),
+                        image.ToLower().EndsWith(".svg") ? Slide.ImageFormat.svg : Slide.ImageFormat.png));
+                }
+                Pages.Install.customSlider.SetChangeInterval(int.Parse(InstallerManifestHelper.LoadParamFromManifest(InstallerManifestHelper.InstallerImagesSection, InstallerManifestHelper.ChangeIntervalKey, "20")));
+                string logo = InstallerManifestHelper.LoadParamFromManifest(InstallerManifestHelper.InstallerImagesSection, InstallerManifestHelper.LogoImageKey, "");
+                if (logo.Length > 0)
+                    Pages.Controls.CAMLogo.ImageCamLogoUri = new Uri(logo);
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e);
             }
         }
 
