@@ -69,6 +69,7 @@ namespace EvreRix
         {
             Logger.Log("Started Installer", Logger.LogMessageLevel.Info);
             PublicConstants.LoadManifestParams(EvreRix.Properties.Resources.InstallerManifest);
+            Directory.CreateDirectory(PublicConstants.TempFolder);
             LoadInstallerImages();
             CheckArgs(e.Args);
             SCModifierHelper.InitSCModifier(EvreRix.Properties.Resources.SCModifier_DornezoCAM17);

@@ -30,7 +30,7 @@ namespace EvreRix
                     {
                         FileName = installerFn,
                         UseShellExecute = false,
-                        Arguments = $"StartInstallator \"/ExeDir={PublicConstants.ExeDir}\""
+                        Arguments = $"StartInstallator \"/ExeDir={PublicConstants.ExeDir}\"" + (PublicConstants.Force32Enabled ? " /force32" : "")
                     };
 
                     var sp = new Process
