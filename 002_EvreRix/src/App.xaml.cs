@@ -9,10 +9,8 @@ using EvreRix.Models.TaskBar;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows;
 
 namespace EvreRix
@@ -55,7 +53,7 @@ namespace EvreRix
         {
             Logger.MsgSource = Logger.MessageSource.Inst;
             Logger.Clear();
-            LocalizeStrings();
+            PublicConstants.LocalizeStrings();
             base.OnStartup(e);
         }
 
@@ -122,22 +120,6 @@ namespace EvreRix
                     Directory.Delete(folder, true);
                 }
                 catch { }
-            }
-        }
-
-        void LocalizeStrings()
-        {
-            try
-            {
-                CultureInfo currentCult = System.Globalization.CultureInfo.CurrentCulture;
-                Logger.Log("Language: " + currentCult, Logger.LogMessageLevel.Info);
-                Localizer.Localizer.SetLocalizationCulture(currentCult);
-                Thread.CurrentThread.CurrentCulture = currentCult;
-                Thread.CurrentThread.CurrentUICulture = currentCult;
-            }
-            catch (Exception e)
-            {
-                Logger.Error(e);
             }
         }
 

@@ -29,7 +29,7 @@ namespace SelreFen
         {     
             Logger.MsgSource = Logger.MessageSource.Unins;
             Logger.Clear();
-            LocalizeStrings();
+            PublicConstants.LocalizeStrings();
             base.OnStartup(e);
         }
 
@@ -132,22 +132,6 @@ namespace SelreFen
                         Dispatcher.BeginInvoke(new Action(() => { Current.Shutdown(); }));
                     }
                 }
-            }
-        }
-
-        void LocalizeStrings()
-        {
-            try
-            {
-                CultureInfo currentCult = System.Globalization.CultureInfo.CurrentCulture;
-                Logger.Log("Language: " + currentCult, Logger.LogMessageLevel.Info);
-                Localizer.Localizer.SetLocalizationCulture(currentCult);
-                Thread.CurrentThread.CurrentCulture = currentCult;
-                Thread.CurrentThread.CurrentUICulture = currentCult;
-            }
-            catch (Exception e)
-            {
-                Logger.Error(e);
             }
         }
 

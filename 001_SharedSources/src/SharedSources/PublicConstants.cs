@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
 
 namespace SharedSources
@@ -318,6 +320,24 @@ namespace SharedSources
 					res = -1;
 				}
 				return res;
+			}
+		}
+		/// <summary>
+		/// Points the Strings resources at the current culture, and sets it as this thread's culture and UI culture.
+		/// </summary>
+		public static void LocalizeStrings()
+		{
+			try
+			{
+				CultureInfo currentCult = System.Globalization.CultureInfo.CurrentCulture;
+				Logger.Log("Language: " + currentCult, Logger.LogMessageLevel.Info);
+				Localizer.Localizer.SetLocalizationCulture(currentCult);
+				Thread.CurrentThread.CurrentCulture = currentCult;
+				Thread.CurrentThread.CurrentUICulture = currentCult;
+			}
+			catch (Exception e)
+			{
+				Logger.Error(e);
 			}
 		}
 		public static void Enable32Installing()
