@@ -50,17 +50,25 @@ public class InstallerTests : ConstantsScope
             zip.Save(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "Add")).FullName, "pack1.zip"));
         }
         Directory.CreateDirectory(Path.Combine(dir, "Docs"));
+        // A self-extracting package: more output than a pipe holds, then it unpacks into the folder it is given.
+        string setup = Touch("Add/setup.exe", "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\necho unpacked > \"$2/unpacked.txt\"\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + setup).WaitForExit();
+        Directory.CreateDirectory(Path.Combine(dir, "My Docs"));
         string old = Touch("Old/x.tmp");
         string oldFolder = Path.GetDirectoryName(Touch("OldFolder/y/z.tmp"));
         Touch("Languages/lang.ini", "[Language]\nlng=Russian.lng\nInplng=ru.inp\n[Defaults]\nToolLibrary=tools.stl\n");
         Directory.CreateDirectory(Path.Combine(dir, "Settings"));
 
         SCModifierHelper.InitSCModifier("[HEADER]\nCompany=C\nProduct=P\nVersion=17\nLicence=\n" +
-            "ExtractFileSections=1\nMoveSections=0\nDeleteSections=1\nOpenAccessSections=0\nRegisterSections=0\nSetLanguageSection=1\nMakeLicenceSection=0\n" +
+            "ExtractFileSections=2\nMoveSections=0\nDeleteSections=1\nOpenAccessSections=0\nRegisterSections=0\nSetLanguageSection=1\nMakeLicenceSection=0\n" +
             "[EXTRACTFILESECTION1]\nSourceFile=$(INSTALLDIR)\\Add\\pack*.zip\nDestinationFolder=$(INSTALLDIR)\\Docs\n" +
+            "[EXTRACTFILESECTION2]\nSourceFile=$(INSTALLDIR)\\Add\\setup*.exe\nDestinationFolder=$(INSTALLDIR)\\My Docs\n" +
             "[DELETESECTION1]\nFilesCount=1\nFile1=" + old + "\nFoldersCount=1\nFolder1=" + Path.GetDirectoryName(oldFolder) + "\n" +
             "[SETLANGUAGESECTION]\nSourceLanguageFile=$(INSTALLDIR)\\Languages\\lang.ini\nDornezoCAMdskFileFolder=$(INSTALLDIR)\\Settings\nINPdskFile=$(INSTALLDIR)\\INP\\inp.dsk\n");
-        Assert.True(SCModifierHelper.StartModify());
+        var modify = System.Threading.Tasks.Task.Run(() => SCModifierHelper.StartModify());
+        Assert.True(modify.Wait(TimeSpan.FromSeconds(30)) && modify.Result);
+
+        Assert.Equal("unpacked", File.ReadAllText(Path.Combine(dir, "My Docs", "unpacked.txt")).Trim());
 
         Assert.Equal("read me", File.ReadAllText(Path.Combine(dir, "Docs", "docs", "readme.txt")));
         Assert.False(File.Exists(old));

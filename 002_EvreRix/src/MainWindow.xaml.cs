@@ -539,6 +539,7 @@ namespace EvreRix
 				Dispatcher.BeginInvoke(new Action(() =>
 				{
 					errorMessage.Visibility = Visibility.Hidden;
+					feedbackLink.Visibility = Visibility.Visible;
 				}));
 			}
 			catch (Exception e)
@@ -552,7 +553,7 @@ namespace EvreRix
 			Dispatcher.BeginInvoke(new Action(() =>
 			{
 				// The error text and the feedback link share the bottom-left row. Showing an error
-				// hides the link.
+				// hides the link, and HideErrorInForm shows it again.
 				feedbackLink.Visibility = Visibility.Hidden;
 				errorMessage.Visibility = Visibility.Visible;
 				errorMessage.Text = Localizer.Localizer.GetLocalizedString(message);

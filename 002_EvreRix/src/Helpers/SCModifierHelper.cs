@@ -37,8 +37,9 @@ namespace EvreRix.Helpers {
         private static INIFile SCModifierIni;
 
         /// <summary>
-        /// INIFile is built from a temporary file holding the text. On any failure the previous
-        /// script, or null, stays in place, and with null StartModify returns false.
+        /// INIFile is built from a temporary file holding the text, deleted once read. On any
+        /// failure the previous script, or null, stays in place, and with null StartModify returns
+        /// false.
         /// </summary>
         public static void InitSCModifier(string iniContent) {
             try {
@@ -46,6 +47,7 @@ namespace EvreRix.Helpers {
                 System.IO.File.WriteAllText(filePath, iniContent);
                 if (System.IO.File.Exists(filePath))
                     SCModifierIni = new INIFile(filePath);
+                System.IO.File.Delete(filePath);
             }
             catch (Exception exc) {
                 Logger.Error(exc);
@@ -78,12 +80,14 @@ namespace EvreRix.Helpers {
                     Logger.Log($"Parameter Licence not found", Logger.LogMessageLevel.Info);
                 }
                 license = SCModifierIni[headerSectionName, "Licence"];
+                result = true;
                 foreach (Section sec in AllSections) {
                     try {
                         // A header count of N makes the handler read sections PREFIX1 to PREFIXN;
                         // for example, MoveSections=2 reads MOVESECTION1 and MOVESECTION2. Zero or
                         // a negative count skips the type. Each type sits in its own try, so a
-                        // count that int.Parse rejects skips only that type.
+                        // count that int.Parse rejects skips only that type and makes the result
+                        // false.
                         sec.secCount = int.Parse(SCModifierIni[headerSectionName, sec.type.ToString()]);
                         if (sec.secCount > 0) {
                             if (sec.type == SectionType.ExtractFileSections) {
@@ -110,7 +114,6 @@ namespace EvreRix.Helpers {
                         Logger.Error(exc);
                     }
                 }
-                result = true;
             }
             catch (Exception exc) {
                 result = false;
@@ -387,7 +390,7 @@ namespace EvreRix.Helpers {
                         // gives folder "C:\Add\" and pattern "pack*.zip". With no backslash the
                         // folder part is empty and GetFiles throws, which ends this section.
                         string baseFileName = fileName.Substring(fileName.LastIndexOf("\\") + 1);
-                        string basePath = fileName.Replace(baseFileName, "");
+                        string basePath = fileName.Substring(0, fileName.LastIndexOf("\\") + 1);
                         string[] pathes = System.IO.Directory.GetFiles(basePath, baseFileName);
                         foreach (string path in pathes) {
                             try {
@@ -397,14 +400,16 @@ namespace EvreRix.Helpers {
                                     try {
                                         using (Process exeProcess = new Process()) {
                                             exeProcess.StartInfo.FileName = path;
-                                            exeProcess.StartInfo.Arguments = " /auto " + destinationFolder;
+                                            exeProcess.StartInfo.Arguments = " /auto \"" + destinationFolder + "\"";
                                             exeProcess.StartInfo.RedirectStandardOutput = true;
                                             exeProcess.StartInfo.UseShellExecute = false;
                                             exeProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                             exeProcess.Start();
-                                            // Waiting for exit puts the package's output in place
-                                            // before later sections move, delete or open it. The
-                                            // exit code is not checked.
+                                            // The console output is read to its end, so a full pipe
+                                            // can't block the package. Waiting for exit puts the
+                                            // package's output in place before later sections move,
+                                            // delete or open it. The exit code is not checked.
+                                            exeProcess.StandardOutput.ReadToEnd();
                                             exeProcess.WaitForExit();
                                         }
                                     }

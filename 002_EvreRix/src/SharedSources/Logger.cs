@@ -101,7 +101,7 @@ namespace SharedSources
       if(!full)
           if (text.Length > 100000)
           {
-            text = text.Substring(1, 100000);
+            text = text.Substring(text.Length - 100000);
             text += Environment.NewLine + "log file is too long, trimmed"+Environment.NewLine;
           }
 

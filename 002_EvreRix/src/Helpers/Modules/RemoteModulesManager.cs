@@ -115,13 +115,15 @@ namespace EvreRix.Helpers.Modules
                         {
                             try
                             {
-                                var client = new CustomWebClient();
-                                Logger.Log("Downloading " + url + " to " + tempFile, Logger.LogMessageLevel.Info);
-                                // A timeout or any other download error is caught below. The
-                                // module is then skipped, because no manifest file is left to
-                                // parse.
-                                client.Timeout = new TimeSpan(0, 0, 5);
-                                client.DownloadFile(url, tempFile);
+                                using (var client = new CustomWebClient())
+                                {
+                                    Logger.Log("Downloading " + url + " to " + tempFile, Logger.LogMessageLevel.Info);
+                                    // A timeout or any other download error is caught below. The
+                                    // module is then skipped, because no manifest file is left to
+                                    // parse.
+                                    client.Timeout = new TimeSpan(0, 0, 5);
+                                    client.DownloadFile(url, tempFile);
+                                }
                             }
                             catch (Exception ex)
                             {
@@ -138,10 +140,12 @@ namespace EvreRix.Helpers.Modules
                                 Logger.Log("Got temp link " + generatedLink, Logger.LogMessageLevel.Info);
                                 if (generatedLink != null && generatedLink.Length > 0)
                                 {
-                                    var client = new CustomWebClient();
-                                    Logger.Log("Downloading " + generatedLink + " to " + tempFile, Logger.LogMessageLevel.Info);
-                                    client.Timeout = new TimeSpan(0, 0, 5);
-                                    client.DownloadFile(generatedLink, tempFile);
+                                    using (var client = new CustomWebClient())
+                                    {
+                                        Logger.Log("Downloading " + generatedLink + " to " + tempFile, Logger.LogMessageLevel.Info);
+                                        client.Timeout = new TimeSpan(0, 0, 5);
+                                        client.DownloadFile(generatedLink, tempFile);
+                                    }
                                 }
                             }
                             catch (Exception ex)
@@ -468,7 +472,10 @@ namespace EvreRix.Helpers.Modules
                                 {
                                     Directory.CreateDirectory(rcManifestsFolder);
                                 }
-                                App.RCModules = LoadModulesWithX64(tempFile, Builds.Types.Release_Cadidat);
+                                // Outside creation mode the load above has deleted tempFile, so the RC
+                                // list is read from the manifest.install copy it kept.
+                                File.Copy(OfflineInstallerTempFolder + "\\manifest.install", rcManifestsFolder + "\\mainManifest.ini", true);
+                                App.RCModules = LoadModulesWithX64(rcManifestsFolder + "\\mainManifest.ini", Builds.Types.Release_Cadidat);
                             }
 
                         }
@@ -534,6 +541,7 @@ namespace EvreRix.Helpers.Modules
                     var suburl = mainManifestFile["Modules_" + buildStr, originMName];
                     if (suburl == null || suburl.Trim().Length == 0)
                         continue;
+                    File.Delete(targetDownloadedFolder);
                     try
                     {
                         if (suburl.Contains("http://") || suburl.Contains("https://"))
@@ -574,9 +582,9 @@ namespace EvreRix.Helpers.Modules
                     }
                     finally
                     {
-                        // There is no File.Exists check here. A failed download leaves any earlier
-                        // file at this path in place, and that file is parsed. Errors from
-                        // FromManifestFile are not caught in this method.
+                        // There is no File.Exists check here. Any earlier file at this path was
+                        // deleted before the download, so a failed download leaves nothing to parse.
+                        // Errors from FromManifestFile are not caught in this method.
                         var rm = RemoteModule.FromManifestFile(mName, targetDownloadedFolder);
                         if (rm != null)
                             remoteModules.Add(rm);

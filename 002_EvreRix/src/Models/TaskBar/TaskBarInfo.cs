@@ -68,9 +68,11 @@ namespace EvreRix.Models.TaskBar
 
                     if (value > 1) value = 1;
 
-                    // Every progress update switches the state to Indeterminate.
-                    if (TaskbarItemInfo.ProgressState != TaskbarItemProgressState.Indeterminate)
-                        ChangeState(TaskbarItemProgressState.Indeterminate);
+                    // Every progress update switches the state to Normal, which shows the value.
+                    // It is set here, not queued through ChangeState, which would reset the value
+                    // to 1.
+                    if (TaskbarItemInfo.ProgressState != TaskbarItemProgressState.Normal)
+                        TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Normal;
 
                     TaskbarItemInfo.ProgressValue = value; 
                 });
