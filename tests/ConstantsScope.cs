@@ -3,8 +3,7 @@ using SharedSources;
 
 /// <summary>
 /// PublicConstants is static: each test class that changes it derives from this, so every test
-/// starts from the values the one before it found. InstallationFolder can't go back to its
-/// default once set, so tests set it themselves.
+/// starts from the values the one before it found.
 /// </summary>
 public abstract class ConstantsScope : IDisposable
 {
@@ -12,7 +11,7 @@ public abstract class ConstantsScope : IDisposable
         camVersion = PublicConstants.CamVersion, shortName = PublicConstants.ShortName, duid = PublicConstants.Duid,
         updateUrl = PublicConstants.UpdateUrl, productName = PublicConstants.Vis_ProductName,
         visVersion = PublicConstants.Vis_Version, edition = PublicConstants.Vis_Edition,
-        exeDir = PublicConstants.ExeDir;
+        exeDir = PublicConstants.ExeDir, installationFolder = PublicConstants.InstallationFolder;
     readonly Builds.Types build = PublicConstants.Build;
     readonly bool is64 = PublicConstants.Is64BitOperatingSystem, force32 = PublicConstants.Force32Enabled;
 
@@ -31,5 +30,6 @@ public abstract class ConstantsScope : IDisposable
         PublicConstants.Build = build;
         PublicConstants.Is64BitOperatingSystem = is64;
         PublicConstants.Force32Enabled = force32;
+        PublicConstants.InstallationFolder = installationFolder;
     }
 }

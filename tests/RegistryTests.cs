@@ -29,12 +29,14 @@ public class RegistryTests : ConstantsScope
         var main = new RemoteModule { Name = "main", Version = "17.0.5", TimeStamp = "2026-01-02" };
         Assert.True(RegistryHelper.WriteComponentInfo(main, "/opt/cam", InstallerTechnology.MSI));
         Assert.True(RegistryHelper.WriteComponentInfo(new RemoteModule { Name = "help" }, "/opt/cam", InstallerTechnology.NSIS));
+        main.Version = "17.0.6";
+        Assert.True(RegistryHelper.WriteComponentInfo(main, "/opt/cam", InstallerTechnology.MSI));
         Assert.True(RegistryHelper.WriteUninstallInfo());
 
         var modules = LocalModulesManager.GetLocalModules(PublicConstants.MainRegistryKey);
         LocalModule kernel = modules.Find(m => m.Name == "Kernel");
         Assert.Equal(2, modules.Count);
-        Assert.Equal(("17.0.5", "2026-01-02", InstallerTechnology.MSI), (kernel.Version, kernel.Timestamp, kernel.InstallerTechnology));
+        Assert.Equal(("17.0.6", "2026-01-02", InstallerTechnology.MSI), (kernel.Version, kernel.Timestamp, kernel.InstallerTechnology));
         Assert.Equal(RegistryHelper.GetCommandLine("/opt/cam", InstallerTechnology.MSI, "En"), kernel.CmdLnInst);
         Assert.Equal(RegistryHelper.GetUninstallParam("/opt/cam"), kernel.CmdLnUninst);
         Assert.Equal("/opt/cam", PublicConstants.MainRegistryKey.GetValue("INSTDIR"));
@@ -48,6 +50,25 @@ public class RegistryTests : ConstantsScope
         Assert.True(RegistryHelper.DeleteMainRegistry());
         Assert.Null(PublicConstants.MainRegistryKey);
         Assert.Empty(LocalModulesManager.GetLocalModules(PublicConstants.MainRegistryKey));
+    }
+
+    [Fact]
+    public void WindowsVersion_IsReadOnA32BitWindows()
+    {
+        const string current = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        bool existed = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT") != null;
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(current))
+            key.SetValue("ProductName", "Windows 7 Professional");
+        try
+        {
+            PublicConstants.WindowsVersion = null;
+            Assert.True(OSHelper.IsWindows7());
+        }
+        finally
+        {
+            PublicConstants.WindowsVersion = null;
+            Registry.LocalMachine.DeleteSubKeyTree(existed ? current : @"SOFTWARE\Microsoft\Windows NT");
+        }
     }
 
     static string Lang(string cmd) => Regex.Match(cmd, @"(?:/lang|LANG)=(\d+) ").Groups[1].Value;
@@ -77,7 +98,7 @@ public class RegistryTests : ConstantsScope
     public void GetUninstallParam_EndsWithTheInstallFolder()
     {
         Assert.Equal("\"/S\" \"/StartMenuGroup=DornezoCAM 17\" \"/LogFile=C:\\CAM\\un_child.log\" \"/UnKey=Remote\" \"/CompanyName=DornezoCAM Tests\" " +
-            "\"/ProductName=DornezoCAM\" \"Version=17\" \"/EXEName=DornezoCAM\" \"/DealerID=En\" _?=C:\\CAM", RegistryHelper.GetUninstallParam(@"C:\CAM"));
+            "\"/ProductName=DornezoCAM\" \"/Version=17\" \"/EXEName=DornezoCAM\" \"/DealerID=En\" _?=C:\\CAM", RegistryHelper.GetUninstallParam(@"C:\CAM"));
     }
 
     [Fact]

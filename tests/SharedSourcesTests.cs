@@ -55,6 +55,17 @@ public class SharedSourcesTests : ConstantsScope
     }
 
     [Fact]
+    public void InstallationFolder_GoesBackToTheDefault()
+    {
+        PublicConstants.InstallationFolder = "";
+        string standard = PublicConstants.InstallationFolder;
+        PublicConstants.InstallationFolder = dir;
+        Assert.Equal(dir, PublicConstants.InstallationFolder);
+        PublicConstants.InstallationFolder = standard;
+        Assert.Equal(standard, PublicConstants.InstallationFolder);
+    }
+
+    [Fact]
     public void FromManifestFile_ReadsTheSectionOfTheOsBitness()
     {
         string manifest = Path.Combine(dir, "kernel.ini");

@@ -65,7 +65,8 @@ namespace SelreFen
         private void Application_Startup(object sender, StartupEventArgs e)
         {
             Logger.Log("Started Uninstaller", Logger.LogMessageLevel.Info);
-            // Without administrator rights none of the startup steps below run.
+            // Without administrator rights none of the startup steps below run, and the
+            // uninstaller shuts down.
             if (IsAdministrator())
             {
                 PublicConstants.LoadManifestParams(uninstaller.Properties.Resources.InstallerManifest);
@@ -133,6 +134,10 @@ namespace SelreFen
                     }
                 }
             }
+            else
+            {
+                Current.Shutdown();
+            }
         }
 
         /// <summary>
@@ -181,16 +186,23 @@ namespace SelreFen
         /// <summary>
         /// Other processes named "uninstaller" are killed first, waiting up to 2 s each, since a
         /// running copy keeps its exe open and the overwriting copy below would fail. The current
-        /// process is skipped by Id.
+        /// process is skipped by Id, and a process that exits or can't be killed is passed over.
         /// </summary>
         public static string CopyMyExeToTemp()
         {
             foreach (var process in Process.GetProcessesByName("uninstaller"))
             {
-                if (!Process.GetCurrentProcess().Id.Equals(process.Id))
+                try
                 {
-                    process.Kill();
-                    process.WaitForExit(2000);
+                    if (!Process.GetCurrentProcess().Id.Equals(process.Id))
+                    {
+                        process.Kill();
+                        process.WaitForExit(2000);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(e);
                 }
             }
             var _sourcePath = Path.GetTempPath() + Path.GetFileName(Assembly.GetEntryAssembly().Location);

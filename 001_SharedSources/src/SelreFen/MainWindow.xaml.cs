@@ -54,11 +54,11 @@ namespace SelreFen
         {
             Task.Factory.StartNew(() =>
             {
-                // The CAM path comes from ExecuteCommand when MainRegistryKey is set. Otherwise
-                // the current DornezoCAMExeFn is kept.
+                // The CAM path comes from ExecuteCommand when MainRegistryKey is set and holds it.
+                // Otherwise the current DornezoCAMExeFn is kept.
                 if (MainRegistryKey != null)
                 {
-                    DornezoCAMExeFn = MainRegistryKey.GetValue("ExecuteCommand").ToString();
+                    DornezoCAMExeFn = MainRegistryKey.GetValue("ExecuteCommand", DornezoCAMExeFn).ToString();
                 }
                 Logger.Log("Check for runned WelvaRix", Logger.LogMessageLevel.Info);
                 // The CAM check runs only with /enablewarnings, which the non-silent relaunch
@@ -77,8 +77,16 @@ namespace SelreFen
                 exitDisabled = true;
                 ShowUninstallProccessGrid();
 
-                UninstallHelper.UninstallProcess(true);
-                ShowUninstallCompletedGrid();
+                // A failed uninstall leaves the progress grid, but exit works again.
+                try
+                {
+                    UninstallHelper.UninstallProcess(true);
+                    ShowUninstallCompletedGrid();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex);
+                }
                 exitDisabled = false;
             });
         }
@@ -103,7 +111,7 @@ namespace SelreFen
                 {
                     if (MainRegistryKey != null)
                     {
-                        DornezoCAMExeFn = MainRegistryKey.GetValue("ExecuteCommand").ToString();
+                        DornezoCAMExeFn = MainRegistryKey.GetValue("ExecuteCommand", DornezoCAMExeFn).ToString();
                     }
                     Logger.Log("Check for runned WelvaRix", Logger.LogMessageLevel.Info);
                     if (App.ShowWarnings && ProcessScaner.CamIsLaunched(DornezoCAMExeFn))

@@ -61,7 +61,7 @@ namespace SharedSources
 				var mask = path.Substring(path.LastIndexOf("\\") + 1);
 				if (withMask)
 				{
-					retVal = Path.GetFullPath(Path.Combine(GetPathByAliasName(aliasName), path.Replace(mask,"").Replace("$(" + aliasName + ")\\" , "").Replace("$(" + aliasName + ")" , "")));
+					retVal = Path.GetFullPath(Path.Combine(GetPathByAliasName(aliasName), path.Substring(0, path.Length - mask.Length).Replace("$(" + aliasName + ")\\" , "").Replace("$(" + aliasName + ")" , "")));
 					retVal = retVal + "\\" + mask;
 				}
 				else

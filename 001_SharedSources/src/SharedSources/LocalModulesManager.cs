@@ -58,9 +58,8 @@ namespace SharedSources
 			}
 			catch (Exception e)
 			{
-				// Errors go to the console only, and any modules gathered so far are still
-				// returned.
-				Console.WriteLine(e.Message);
+				// Errors go to the log, and any modules gathered so far are still returned.
+				Logger.Error(e);
 			}
 			return res;
 		}

@@ -132,10 +132,10 @@ namespace SharedSources
                 {
                     if (txt.Length > 100000)
                     {
-                        // Skips the first character and keeps the next 100000. This is in range
-                        // because the length is above 100000. For example, 150000 chars keeps
-                        // indexes 1 to 100000. With full set, the text is never trimmed.
-                        txt = txt.Substring(1, 100000);
+                        // Keeps the last 100000 characters, the newest part of the log. For
+                        // example, 150000 chars keeps indexes 50000 to 149999. With full set, the
+                        // text is never trimmed.
+                        txt = txt.Substring(txt.Length - 100000);
                         txt += Environment.NewLine + "log file is too long, trimmed" + Environment.NewLine;
                     }
                 }

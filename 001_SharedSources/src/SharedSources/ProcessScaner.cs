@@ -69,13 +69,19 @@ namespace SharedSources
 			Process[] processes = Process.GetProcessesByName(pName);
 			foreach(Process process in processes)
             {
-				// MainModule throws for processes this one cannot open. The exception is not
-				// caught here.
-				if (process.MainModule.FileName.StartsWith(dir, System.StringComparison.InvariantCultureIgnoreCase))
+				// MainModule throws for processes this one cannot open. Such a process is
+				// skipped.
+				try
 				{
-					res = true;
-					break;
-                }
+					if (process.MainModule.FileName.StartsWith(dir, System.StringComparison.InvariantCultureIgnoreCase))
+					{
+						res = true;
+						break;
+					}
+				}
+				catch
+				{
+				}
             }
 			return res;
 		}

@@ -164,7 +164,8 @@ namespace SharedSources
             get
             {
 				// The value is cached after the first successful read. A failed read leaves it
-				// null, so the next access tries again.
+				// null, so the next access tries again. A 32-bit Windows has no Wow6432Node, and
+				// its own key is read.
 				if (windowsVersion == null)
 				{
 					try
@@ -172,7 +173,7 @@ namespace SharedSources
 						string KeyPath = @"SOFTWARE\Wow6432Node\Microsoft\Windows NT\CurrentVersion";
 
 						RegistryKey rk = Registry.LocalMachine;
-						RegistryKey rsubKey = rk.OpenSubKey(KeyPath);
+						RegistryKey rsubKey = rk.OpenSubKey(KeyPath) ?? rk.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
 
 						windowsVersion = rsubKey.GetValue("ProductName").ToString();
 
@@ -240,8 +241,8 @@ namespace SharedSources
 		{
 			get
 			{
-				// An empty ChangedInstalFolder means the default folder applies. The setter
-				// ignores a value equal to the default, so once a custom folder is set, it stays.
+				// An empty ChangedInstalFolder means the default folder applies. Setting the default
+				// clears it, so the default then follows the bitness again.
 				if (!ChangedInstalFolder.Equals(""))
 				{
 					return ChangedInstalFolder;
@@ -253,6 +254,8 @@ namespace SharedSources
 			{
 				if (!value.Equals(BasicInstallFolder))
 					ChangedInstalFolder = value;
+				else
+					ChangedInstalFolder = "";
 			}
 		}
 

@@ -25,10 +25,12 @@ namespace SharedSources
         /// </summary>
         private static void CreateRegistryMainValue()
         {
-            if (Registry.LocalMachine.OpenSubKey(PublicConstants.MainRegkey, true) == null)
+            RegistryKey mainKey = Registry.LocalMachine.OpenSubKey(PublicConstants.MainRegkey, true);
+            if (mainKey == null)
             {
-                Registry.LocalMachine.CreateSubKey(PublicConstants.MainRegkey);
+                mainKey = Registry.LocalMachine.CreateSubKey(PublicConstants.MainRegkey);
             }
+            mainKey.Close();
         }
 
         /// <summary>
@@ -66,7 +68,8 @@ namespace SharedSources
             if (module != null)
             {
                 // Если ключей для таких модулей нет, то они создаются.
-                Microsoft.Win32.RegistryKey comKey = PublicConstants.MainRegistryKey.OpenSubKey(PublicConstants.MainRegkey + @"\Components\" + module.Name, true);
+                Microsoft.Win32.RegistryKey comKey = PublicConstants.MainRegistryKey.OpenSubKey(@"Components\" + module.Name, true);
+                rk = comKey;
                 if (comKey == null)
                 {
                     rk = Registry.LocalMachine.CreateSubKey(PublicConstants.MainRegkey + @"\Components\" + module.Name);                   
@@ -169,7 +172,7 @@ namespace SharedSources
             @"""/UnKey=Remote"" " +
             @"""/CompanyName=" + PublicConstants.CompanyName + @""" " +
             @"""/ProductName=" + PublicConstants.ShortName + @""" " +
-            @"""Version=" + PublicConstants.CamVersion + @""" " +            
+            @"""/Version=" + PublicConstants.CamVersion + @""" " +            
             @"""/EXEName=" + PublicConstants.ExeName + @""" " +
             @"""/DealerID=" + PublicConstants.Duid + @""" " +
             @"_?=" + installFolder;
@@ -255,6 +258,7 @@ namespace SharedSources
                 moduleKey.SetValue("timestamp", System.Convert.ToString(module.TimeStamp));
                 moduleKey.SetValue("uninstallParameters", GetUninstallParam(installFolder));
                 moduleKey.SetValue("technology", InstallerTechnologies.ToString(installerTechmology));
+                moduleKey.Close();
                 result = true;
             }
             catch (Exception e)
@@ -291,6 +295,7 @@ namespace SharedSources
 
                 rk.SetValue("VersionMajor", PublicConstants.CamVersion);
                 rk.SetValue("VersionMinor", "0");
+                rk.Close();
 
                 result = true;
             }

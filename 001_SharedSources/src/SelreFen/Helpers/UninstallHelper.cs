@@ -77,7 +77,7 @@ namespace SelreFen.Helpers
             if (PublicConstants.MainRegistryKey != null)
             {
                 Logger.Log("Get DornezoCAMExeFn");
-                PublicConstants.DornezoCAMExeFn = PublicConstants.MainRegistryKey.GetValue("ExecuteCommand").ToString();
+                PublicConstants.DornezoCAMExeFn = PublicConstants.MainRegistryKey.GetValue("ExecuteCommand", PublicConstants.DornezoCAMExeFn).ToString();
                 Logger.Log("Get DornezoCAMExeFn = " + PublicConstants.DornezoCAMExeFn);
             }
 
@@ -308,24 +308,26 @@ namespace SelreFen.Helpers
 
             try
             {
+                // A mutex that already existed is not owned, and ReleaseMutex throws for it; it is
+                // still closed, and so are the others.
                 if (camMutexObj != null)
                 {
                     Logger.Log("Release mutex");
-                    camMutexObj.ReleaseMutex();
+                    try { camMutexObj.ReleaseMutex(); } catch (ApplicationException) { }
                     camMutexObj.Close();
                 }
 
                 if (camVistaMutexObj != null)
                 {
                     Logger.Log("Release mutex vista");
-                    camVistaMutexObj.ReleaseMutex();
+                    try { camVistaMutexObj.ReleaseMutex(); } catch (ApplicationException) { }
                     camVistaMutexObj.Close();
                 }
 
                 if (camMutexVista2Obj != null)
                 {
                     Logger.Log("Release mutex vista 2");
-                    camMutexVista2Obj.ReleaseMutex();
+                    try { camMutexVista2Obj.ReleaseMutex(); } catch (ApplicationException) { }
                     camMutexVista2Obj.Close();
                 }
             }

@@ -32,7 +32,7 @@ namespace uninstaller.Helpers
                 // "C:\X\Machines\".
                 var machinesPath = new DirectoryInfo(machinesSchemasPath).Parent?.FullName + Path.DirectorySeparatorChar;
                 SharedSources.Logger.Log("Machines path: " + machinesPath, SharedSources.Logger.LogMessageLevel.Info);
-                if (string.IsNullOrEmpty(machinesPath) && !Directory.Exists(machinesPath))
+                if (string.IsNullOrEmpty(machinesPath) || !Directory.Exists(machinesPath))
                     return;
                 SharedSources.Logger.Log("Backup machines CustomSchemas And Fixtures from " + machinesPath + " to " +
                                          MACHINES_TMP_PATH, SharedSources.Logger.LogMessageLevel.Info);
