@@ -28,6 +28,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using IWshRuntimeLibrary;
 using INIFileParser;
+using File = System.IO.File;
 
 namespace EvreRix.Pages
 {
@@ -216,8 +217,16 @@ namespace EvreRix.Pages
                         if (rm.IsValidMD5())
                         {
                             Logger.Log("MD5 is valid ");
-                            ModulesToInstall.Add(rm);
+                            lock (ModulesToInstall) ModulesToInstall.Add(rm);
                         }
+                        else
+                        {
+                            TotalModulesCountToInstall--;
+                        }
+                    }
+                    else if (rm.NeedInstall)
+                    {
+                        TotalModulesCountToInstall--;
                     }
                 }
             }
@@ -231,7 +240,7 @@ namespace EvreRix.Pages
                     if (!curRm.NeedInstall) continue;
                     if (CancelPressed)
                     {
-                        ModulesToInstall.Clear();
+                        lock (ModulesToInstall) ModulesToInstall.Clear();
                         break;
                     }
 
@@ -276,6 +285,7 @@ namespace EvreRix.Pages
                         if (e.Error != null)
                         {
                             errorInDownload = true;
+                            lastBytesReceived = 0;
                             Logger.Log("Error download " + curRm.Name + ". Error message: " + e.Error.Message);
                         }
                         else
@@ -348,7 +358,7 @@ namespace EvreRix.Pages
                             urls = curRm.Urls;
                         string url = null;
 
-                        while (!isDone)
+                        while (!isDone && !CancelPressed)
                         {
                             foreach (var curUrl in urls)
                             {
@@ -369,8 +379,18 @@ namespace EvreRix.Pages
                                 }
                             }
 
-                            if (url == null || ((url.Contains("builder.office.example") && !App.InsideDornezoTechOffice)))
+                            // With no URL at all the module can't be had, and it is skipped as one
+                            // that is not found. An office URL outside the office is waited on.
+                            if (url == null)
                             {
+                                Logger.Log("Skip install module: " + curRm.Name);
+                                isDone = true;
+                                TotalModulesCountToInstall--;
+                                continue;
+                            }
+                            if (url.Contains("builder.office.example") && !App.InsideDornezoTechOffice)
+                            {
+                                Thread.Sleep(1000);
                                 continue;
                             }
 
@@ -474,7 +494,7 @@ namespace EvreRix.Pages
                                 if (curRm.IsValidMD5())
                                 {
                                     Logger.Log("MD5 is valid ");
-                                    ModulesToInstall.Add(curRm);
+                                    lock (ModulesToInstall) ModulesToInstall.Add(curRm);
                                 }
                                 else
                                 {
@@ -485,6 +505,7 @@ namespace EvreRix.Pages
                             
                         }
                     }
+                    wcl.Dispose();
                 }
                 ChangeDownloadProgress(Double.MaxValue);
                 ChangeDownloadProgressLabel(Localizer.Properties.Strings.LabelFinishedDownloadingModules);
@@ -494,19 +515,21 @@ namespace EvreRix.Pages
             {
                 try
                 {
+                    // A mutex that already existed is not owned, and ReleaseMutex throws for it; it
+                    // is still closed, and so are the others.
                     if (camMutex != null)
                     {
-                        camMutex.ReleaseMutex();
+                        try { camMutex.ReleaseMutex(); } catch (ApplicationException) { }
                         camMutex.Close();
                     }
                     if (camMutex2 != null)
                     {
-                        camMutex2.ReleaseMutex();
+                        try { camMutex2.ReleaseMutex(); } catch (ApplicationException) { }
                         camMutex2.Close();
                     }
                     if (camMutex1 != null)
                     {
-                        camMutex1.ReleaseMutex();
+                        try { camMutex1.ReleaseMutex(); } catch (ApplicationException) { }
                         camMutex1.Close();
                     }
                 }
@@ -571,7 +594,8 @@ namespace EvreRix.Pages
                     {
                         InstallProcessWorking = true;
 
-                        var rm = ModulesToInstall[0];
+                        RemoteModule rm;
+                        lock (ModulesToInstall) rm = ModulesToInstall[0];
                         var tempModLogPath = Path.GetTempPath() + Guid.NewGuid() + ".txt";
 
                         var startInfo = new ProcessStartInfo
@@ -659,76 +683,15 @@ namespace EvreRix.Pages
 
                             App.TaskBarInfo.ChangeInstallProgress((1.0 * CurInstalledModules * 100 / TotalModulesCountToInstall));
 
-                            ModulesToInstall.Remove(rm);
-
-                            if (CurInstalledModules == TotalModulesCountToInstall)
-                            {
-                                NeedInstallModules = false;
-
-                                try
-                                {
-                                    if (PublicConstants.MainRegistryKey.GetValue("ExecuteCommand") == null)
-                                        RegistryHelper.WriteInstallInfo();
-                                    PublicConstants.DornezoCAMExeFn = PublicConstants.MainRegistryKey.GetValue("ExecuteCommand").ToString();
-                                }
-                                catch (Exception ex)
-                                {
-                                    Logger.Log("Error in get ExecuteCommand " + ex.Message);
-                                }
-
-                                while (App.FeedbackWindow.IsShowing)
-                                {
-                                    Thread.Sleep(1000);
-                                }
-
-                                if (!CancelPressed)
-                                {
-                                    Logger.Log("Start Modify");
-                                    if (SCModifierHelper.StartModify())
-                                    {
-                                        Logger.Log("Running Modifier Successfully");
-                                    }
-                                    else
-                                    {
-                                        Logger.Log("Running Modifier Error");
-                                    }
-
-                                    CopyPreinstallFilesFromFromInstallDir();
-                                    CreateUninstaller();
-                                    SaveEULA();
-                                    Logger.Log(PublicConstants.Vis_ProductName + " successfully installed");
-                                    App.TaskBarInfo.ShowCompletedInstall();
-                                    ShowInstallCompletedGrid();
-
-                                    Logger.Log("Make Install Event");
-                                    EventsLog.MakeInstallEvent();
-                                    Logger.Log("App.CreationModeEnabled: " + App.CreationModeEnabled);
-                                    Logger.Log("App.CreateShortcutOnDesktop: " + App.CreateShortcutOnDesktop);
-                                    Logger.Log("Create or Update Launcher Protocols");
-                                    LaunchProtocolRegistryHelper.CreateOrUpdateLauncherProtocols(PublicConstants.DornezoCAMExeFn);
-                                    if (!App.CreationModeEnabled && App.CreateShortcutOnDesktop)
-                                    {
-                                        Logger.Log("Create shortcut");
-                                        CreateShortcut(PublicConstants.DornezoCAMExeFn, PublicConstants.Vis_ProductName);
-                                    }
-                                    else
-                                    {
-                                        Logger.Log("Skip creating shortcut");
-                                    }
-
-                                    if (App.SilentMode)
-                                    {
-                                        Logger.Log("Shutdown installator.");
-                                        App.MainAppWindow.AppShutdown(0);
-                                    }
-                                }
-                            }
-
-                            InstallProcessWorking = false;
+                            lock (ModulesToInstall) ModulesToInstall.Remove(rm);
                         }
                         catch (Exception ex)
                         {
                             Logger.Log("Failed install: " + ex.Message);
+                            // The module is skipped, as one that fails its checksum, so the modules
+                            // after it are still installed.
+                            lock (ModulesToInstall) ModulesToInstall.Remove(rm);
+                            TotalModulesCountToInstall--;
                         }
 
                         if (rm.Name.ToLower().Equals("machines"))
@@ -737,6 +700,73 @@ namespace EvreRix.Pages
                             MachinesRestore.RestoreCustomSchemasAndFixtures();
                         }
                     }
+
+                    // Checked on every pass, not only after an install, so that a module skipped
+                    // after the last install still ends the install.
+                    if (CurInstalledModules > 0 && CurInstalledModules == TotalModulesCountToInstall)
+                    {
+                        NeedInstallModules = false;
+
+                        try
+                        {
+                            if (PublicConstants.MainRegistryKey.GetValue("ExecuteCommand") == null)
+                                RegistryHelper.WriteInstallInfo();
+                            PublicConstants.DornezoCAMExeFn = PublicConstants.MainRegistryKey.GetValue("ExecuteCommand").ToString();
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Log("Error in get ExecuteCommand " + ex.Message);
+                        }
+
+                        while (App.FeedbackWindow.IsShowing)
+                        {
+                            Thread.Sleep(1000);
+                        }
+
+                        if (!CancelPressed)
+                        {
+                            Logger.Log("Start Modify");
+                            if (SCModifierHelper.StartModify())
+                            {
+                                Logger.Log("Running Modifier Successfully");
+                            }
+                            else
+                            {
+                                Logger.Log("Running Modifier Error");
+                            }
+
+                            CopyPreinstallFilesFromFromInstallDir();
+                            CreateUninstaller();
+                            SaveEULA();
+                            Logger.Log(PublicConstants.Vis_ProductName + " successfully installed");
+                            App.TaskBarInfo.ShowCompletedInstall();
+                            ShowInstallCompletedGrid();
+
+                            Logger.Log("Make Install Event");
+                            EventsLog.MakeInstallEvent();
+                            Logger.Log("App.CreationModeEnabled: " + App.CreationModeEnabled);
+                            Logger.Log("App.CreateShortcutOnDesktop: " + App.CreateShortcutOnDesktop);
+                            Logger.Log("Create or Update Launcher Protocols");
+                            LaunchProtocolRegistryHelper.CreateOrUpdateLauncherProtocols(PublicConstants.DornezoCAMExeFn);
+                            if (!App.CreationModeEnabled && App.CreateShortcutOnDesktop)
+                            {
+                                Logger.Log("Create shortcut");
+                                CreateShortcut(PublicConstants.DornezoCAMExeFn, PublicConstants.Vis_ProductName);
+                            }
+                            else
+                            {
+                                Logger.Log("Skip creating shortcut");
+                            }
+
+                            if (App.SilentMode)
+                            {
+                                Logger.Log("Shutdown installator.");
+                                App.MainAppWindow.AppShutdown(0);
+                            }
+                        }
+                    }
+
+                    InstallProcessWorking = false;
                 }
             });
         }
@@ -933,6 +963,9 @@ namespace EvreRix.Pages
 
         public void StartUninstallProcess()
         {
+            // Discarding sets CancelPressed before this runs; it stays set afterwards, so the
+            // download thread stops.
+            bool cancelled = CancelPressed;
             try
             {
                 App.TaskBarInfo.ShowCompletedInstall();
@@ -977,11 +1010,11 @@ namespace EvreRix.Pages
                     App.MainAppWindow.SetEnabledCancelButton(true);
                 }
 
-                CancelPressed = false;
+                CancelPressed = cancelled;
             }
             catch (Exception e)
             {
-                CancelPressed = false;
+                CancelPressed = cancelled;
                 App.ExceptErrorDebug(e);
             }
         }

@@ -46,11 +46,15 @@ namespace EvreRix.Pages
                 progressBar.Width = 150;
             }
 
-            // Only a failure to start the task reaches this catch. Errors inside the task stay on
-            // the returned Task.
+            // Only a failure to start the task reaches this catch. An error inside the task is
+            // logged and shown as no modules found.
             try
             {
-                LoadRemoteModules();
+                LoadRemoteModules().ContinueWith(task =>
+                {
+                    App.ExceptErrorDebug(task.Exception);
+                    App.MainAppWindow.ShowErrorInForm(Strings.MsgInstallModulesNotFound);
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception exception)
             {

@@ -2,6 +2,7 @@ using SharedSources;
 using EvreRix.Helpers.FileSystem;
 using EvreRix.Helpers.View;
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -47,7 +48,7 @@ namespace EvreRix.Pages
                     ComboboxInstallType.Margin.Right,
                     ComboboxInstallType.Margin.Bottom);
 
-                    aboutModulesLabel.Content = Localizer.Properties.Strings.LabelFollowingModulesWillBeDownload;
+                    aboutModulesLabel.Content = Localizer.Properties.Strings.LabelFollowingModulesWillBeInstalled;
                 }
 
                 // Source priority: RC modules only when requested and the list is non-empty, then
@@ -240,9 +241,10 @@ namespace EvreRix.Pages
 
         /// <summary>
         /// Matches the combo box to the current selection. Typical means every item is selected.
-        /// Minimal is recognised by count alone: exactly 4 selected modules, whichever they are.
-        /// Anything else shows and selects the otherwise collapsed Custom item. With 10 modules, 10
-        /// ticked gives typical, 4 gives minimal and 5 gives custom.
+        /// Minimal means exactly the modules that can't be disabled are selected, as the Minimal
+        /// preset sets them. Anything else shows and selects the otherwise collapsed Custom item.
+        /// With 10 modules, 10 ticked gives typical, the 4 fixed ones give minimal and any other 4
+        /// give custom.
         /// </summary>
         private void CheckIfNeedShowCustomBuild()
         {
@@ -259,6 +261,7 @@ namespace EvreRix.Pages
                         if (((RemoteModule)module).NeedInstall)
                             needInstallCount++;
                 }
+                bool minimal = items.OfType<RemoteModule>().All(m => m.NeedInstall != DisableModuleConverter.CheckCanDisableModule(m));
 
                 if (ComboboxInstallType.SelectedIndex == 0)
                 {
@@ -273,11 +276,11 @@ namespace EvreRix.Pages
                 }
                 else if (ComboboxInstallType.SelectedIndex == 1)
                 {
-                    ComboboxItemCustomType.Visibility = needInstallCount != 4
+                    ComboboxItemCustomType.Visibility = !minimal
                         ? Visibility.Visible
                         : Visibility.Collapsed;
 
-                    ComboboxInstallType.SelectedIndex = needInstallCount != 4
+                    ComboboxInstallType.SelectedIndex = !minimal
                         ? 2 : 1;
                 }
                 else
@@ -287,7 +290,7 @@ namespace EvreRix.Pages
                         ComboboxItemCustomType.Visibility = Visibility.Collapsed;
                         ComboboxInstallType.SelectedIndex = 0;
                     }    
-                    else if (needInstallCount == 4)
+                    else if (minimal)
                     {
                         ComboboxItemCustomType.Visibility = Visibility.Collapsed;
                         ComboboxInstallType.SelectedIndex = 1;
