@@ -24,7 +24,7 @@ public class SharedSourcesTests : ConstantsScope
     [Fact]
     public void LoadManifestParams_ReadsKeys_FallsBack_AndMarksNightBuilds()
     {
-        PublicConstants.LoadManifestParams(File.ReadAllText("../../../../001_SharedSources/src/SharedSources/manifest.install"));
+        PublicConstants.LoadManifestParams(File.ReadAllText("../../../../SharedSources/manifest.install"));
         Assert.Equal(Builds.Types.Night, PublicConstants.Build);
         Assert.Equal("DornezoCAM NB", PublicConstants.ShortName);
         Assert.Equal("DornezoCAM Tech", PublicConstants.CompanyName);
