@@ -11,7 +11,7 @@ namespace SharedSources
         /// schemes may not contain them.
         /// </summary>
         static readonly string LAUNCHER_NAME_END = PublicConstants.Duid.Replace("_", "") + (PublicConstants.Build == Builds.Types.Night? "nb":"rl") + PublicConstants.CamVersion + "Launcher";
-        static readonly string PROTOCOL_NAME_SPRUTCAM = "DornezoCAM";
+        static readonly string PROTOCOL_NAME_DORNEZOCAM = "DornezoCAM";
         static readonly string PROTOCOL_NAME_MACHINEMAKER = "MachineMaker";
         static readonly string PROTOCOL_NAME_LICENSEMANAGER = "LicenseManager";
 
@@ -25,7 +25,7 @@ namespace SharedSources
             Logger.Log("Start CreateOrUpdateLauncherProtocols", Logger.LogMessageLevel.Info);
             if (camFn != null && camFn.Length > 0 && File.Exists(camFn))
             {
-                string appProtocolNameSCLauncher = PROTOCOL_NAME_SPRUTCAM + LAUNCHER_NAME_END;
+                string appProtocolNameSCLauncher = PROTOCOL_NAME_DORNEZOCAM + LAUNCHER_NAME_END;
                 CreateOrUpdateProtocol(appProtocolNameSCLauncher, camFn);
 
                 string appProtocolNameLMLauncher = PROTOCOL_NAME_LICENSEMANAGER + LAUNCHER_NAME_END;
@@ -34,7 +34,7 @@ namespace SharedSources
             }
             else
             {
-                Logger.Log(camFn + " not exist, skip create " + PROTOCOL_NAME_SPRUTCAM + " and "+ PROTOCOL_NAME_LICENSEMANAGER + " Launchers", Logger.LogMessageLevel.Info);
+                Logger.Log(camFn + " not exist, skip create " + PROTOCOL_NAME_DORNEZOCAM + " and "+ PROTOCOL_NAME_LICENSEMANAGER + " Launchers", Logger.LogMessageLevel.Info);
             }
                 string appProtocolNameMMLauncher = PROTOCOL_NAME_MACHINEMAKER + LAUNCHER_NAME_END;
                 string mmFn = AliasesHelper.INSTANCE.GetPathByAliasName("PROGRAM_COMMON_APPDATA") + Path.DirectorySeparatorChar + "MachineMaker" + Path.DirectorySeparatorChar + "MachineMaker.exe";
@@ -56,7 +56,7 @@ namespace SharedSources
         public static void DeleteLauncherProtocols()
         {
             Logger.Log("Start DeleteLauncherProtocols", Logger.LogMessageLevel.Info);
-            string appProtocolNameSCLauncher = PROTOCOL_NAME_SPRUTCAM + LAUNCHER_NAME_END;
+            string appProtocolNameSCLauncher = PROTOCOL_NAME_DORNEZOCAM + LAUNCHER_NAME_END;
             DeleteProtocol(appProtocolNameSCLauncher);
 
             string appProtocolNameMMLauncher = PROTOCOL_NAME_MACHINEMAKER + LAUNCHER_NAME_END;

@@ -805,8 +805,8 @@ namespace EvreRix.Pages
             {
                 if (offlineInstall)
                 {
-                    var sccam = App.GetOfflineModuleByName("kernel");
-                    var mashdyk = App.GetOfflineModuleByName("author");
+                    var kernelModule = App.GetOfflineModuleByName("kernel");
+                    var authorModule = App.GetOfflineModuleByName("author");
 
                     var kernelDeps = App.GetOfflineModuleByName("kerneldeps");
                     if (kernelDeps != null)
@@ -815,22 +815,22 @@ namespace EvreRix.Pages
                         App.OfflineModules.Insert(0, kernelDeps);
                     }
 
-                    if (sccam != null)
+                    if (kernelModule != null)
                     {
-                        App.OfflineModules.Remove(sccam);
-                        App.OfflineModules.Insert(0, sccam);
+                        App.OfflineModules.Remove(kernelModule);
+                        App.OfflineModules.Insert(0, kernelModule);
                     }
 
-                    if (mashdyk != null)
+                    if (authorModule != null)
                     {
-                        App.OfflineModules.Remove(mashdyk);
-                        App.OfflineModules.Insert(0, mashdyk);
+                        App.OfflineModules.Remove(authorModule);
+                        App.OfflineModules.Insert(0, authorModule);
                     }
                 }
                 else
                 {
-                    var sccam = App.GetRemoteModuleByName("kernel");
-                    var mashdyk = App.GetRemoteModuleByName("author");
+                    var kernelModule = App.GetRemoteModuleByName("kernel");
+                    var authorModule = App.GetRemoteModuleByName("author");
 
                     var kernelDeps = App.GetRemoteModuleByName("kerneldeps");
                     if (kernelDeps != null)
@@ -839,16 +839,16 @@ namespace EvreRix.Pages
                         App.RemoteModules.Insert(0, kernelDeps);
                     }
 
-                    if (sccam != null)
+                    if (kernelModule != null)
                     {
-                        App.RemoteModules.Remove(sccam);
-                        App.RemoteModules.Insert(0, sccam);
+                        App.RemoteModules.Remove(kernelModule);
+                        App.RemoteModules.Insert(0, kernelModule);
                     }
 
-                    if (mashdyk != null)
+                    if (authorModule != null)
                     {
-                        App.RemoteModules.Remove(mashdyk);
-                        App.RemoteModules.Insert(0, mashdyk);
+                        App.RemoteModules.Remove(authorModule);
+                        App.RemoteModules.Insert(0, authorModule);
                     }
                 }
             }
@@ -867,12 +867,12 @@ namespace EvreRix.Pages
             {
                 try
                 {
-                    var stjFile = new FileInfo(file);
-                    Logger.Log("Found " + stjFile.FullName);
+                    var sourceFile = new FileInfo(file);
+                    Logger.Log("Found " + sourceFile.FullName);
                     if (strictExt != null && !file.Trim().ToLower().EndsWith(strictExt))
                         continue;
 
-                    var destinationFile = destinationFolder + "\\" + stjFile.Name;
+                    var destinationFile = destinationFolder + "\\" + sourceFile.Name;
 
                     if (File.Exists(destinationFile) & overwrite)
                     {
@@ -882,14 +882,14 @@ namespace EvreRix.Pages
 
                     if (!File.Exists(destinationFile))
                     {
-                        Logger.Log("Copy " + stjFile.FullName + " to " + destinationFile);
+                        Logger.Log("Copy " + sourceFile.FullName + " to " + destinationFile);
                         File.Copy(file, destinationFile);
-                        Logger.Log("Copied " + stjFile.FullName + " to " + destinationFile);
+                        Logger.Log("Copied " + sourceFile.FullName + " to " + destinationFile);
                         var newFile = new FileInfo(destinationFile);
                         if (overwriteRights)
                         {
                             Logger.Log("Copy rights for " + destinationFile);
-                            newFile.SetAccessControl(stjFile.GetAccessControl());
+                            newFile.SetAccessControl(sourceFile.GetAccessControl());
                         }
                         copiedFiles++;
                     }

@@ -168,7 +168,7 @@ namespace EvreRix.Pages
 
             try
             {
-                checkFreeSpace = FilesDirectoryHelper.GetSelectedDiskSizeByPath(SharedSources.PublicConstants.InstallationFolder) > App.RequiredSize;
+                checkFreeSpace = FilesDirectoryHelper.GetFreeSpaceByPath(SharedSources.PublicConstants.InstallationFolder) > App.RequiredSize;
             }
             catch (Exception exception)
             {
@@ -185,7 +185,7 @@ namespace EvreRix.Pages
         /// </summary>
         public bool CheckInstallFolder()
         {
-            bool checkFreeSpace;
+            bool installFolderExists;
 
             try
             {
@@ -193,15 +193,15 @@ namespace EvreRix.Pages
                 {
                     Directory.CreateDirectory(SharedSources.PublicConstants.InstallationFolder);
                 }
-                checkFreeSpace = true;
+                installFolderExists = true;
             }
             catch (Exception exception)
             {
-                checkFreeSpace = false;
+                installFolderExists = false;
                 SharedSources.Logger.Error(exception);
             }
 
-            return checkFreeSpace;
+            return installFolderExists;
         }
 
         /// <summary>

@@ -26,19 +26,19 @@ namespace EvreRix.Helpers.FileSystem
             return String.Format("{0:0.##} {1}", Math.Round(readable, 2), suffix[i]);
         }
 
-        public static long GetSelectedDiskSizeByPath(string path)
+        public static long GetFreeSpaceByPath(string path)
         {
             FileInfo fileInfo = new FileInfo(path);
             // The root of the full path, for example "C:\".
             string root = Path.GetPathRoot(fileInfo.FullName);
-            long selectedCapacity = GetSelectedDiskSize(root);
-            return selectedCapacity;
+            long freeSpace = GetFreeSpace(root);
+            return freeSpace;
         }
 
         /// <summary>
-        /// Returns free space, not capacity. Returns -1 when no ready drive has this name.
+        /// Returns -1 when no ready drive has this name.
         /// </summary>
-        private static long GetSelectedDiskSize(string driveName)
+        private static long GetFreeSpace(string driveName)
         {
             foreach (DriveInfo drive in DriveInfo.GetDrives())
             {

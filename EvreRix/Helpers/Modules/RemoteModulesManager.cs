@@ -528,11 +528,11 @@ namespace EvreRix.Helpers.Modules
                 {
                     var mName = originMName;
                     string generatedModuleLink = null;
-                    // Despite the name, this is a file path of the form <folder><key>/<key>.ini.
-                    // Windows accepts the mixed separators.
-                    string targetDownloadedFolder = offlineInstalllerFolder + originMName + "/" + originMName + ".ini";
+                    // A file path of the form <folder><key>/<key>.ini. Windows accepts the mixed
+                    // separators.
+                    string moduleManifestFn = offlineInstalllerFolder + originMName + "/" + originMName + ".ini";
                     
-                    string dirPath = Path.GetDirectoryName(targetDownloadedFolder);
+                    string dirPath = Path.GetDirectoryName(moduleManifestFn);
                     if (!Directory.Exists(dirPath))
                     {
                         Directory.CreateDirectory(dirPath);
@@ -541,7 +541,7 @@ namespace EvreRix.Helpers.Modules
                     var suburl = mainManifestFile["Modules_" + buildStr, originMName];
                     if (suburl == null || suburl.Trim().Length == 0)
                         continue;
-                    File.Delete(targetDownloadedFolder);
+                    File.Delete(moduleManifestFn);
                     try
                     {
                         if (suburl.Contains("http://") || suburl.Contains("https://"))
@@ -549,9 +549,9 @@ namespace EvreRix.Helpers.Modules
                             try
                             {
                                 var client = new CustomWebClient();
-                                Logger.Log("Downloading " + suburl + " to " + targetDownloadedFolder, Logger.LogMessageLevel.Info);
+                                Logger.Log("Downloading " + suburl + " to " + moduleManifestFn, Logger.LogMessageLevel.Info);
                                 client.Timeout = new TimeSpan(0, 0, 5);
-                                client.DownloadFile(suburl, targetDownloadedFolder);
+                                client.DownloadFile(suburl, moduleManifestFn);
                             }
                             catch (Exception ex)
                             {
@@ -569,9 +569,9 @@ namespace EvreRix.Helpers.Modules
                                 if (generatedModuleLink != null && generatedModuleLink.Length > 0)
                                 {
                                     var client = new CustomWebClient();
-                                    Logger.Log("Downloading " + generatedModuleLink + " to " + targetDownloadedFolder, Logger.LogMessageLevel.Info);
+                                    Logger.Log("Downloading " + generatedModuleLink + " to " + moduleManifestFn, Logger.LogMessageLevel.Info);
                                     client.Timeout = new TimeSpan(0, 0, 5);
-                                    client.DownloadFile(generatedModuleLink, targetDownloadedFolder);
+                                    client.DownloadFile(generatedModuleLink, moduleManifestFn);
                                 }
                             }
                             catch (Exception ex)
@@ -585,11 +585,11 @@ namespace EvreRix.Helpers.Modules
                         // There is no File.Exists check here. Any earlier file at this path was
                         // deleted before the download, so a failed download leaves nothing to parse.
                         // Errors from FromManifestFile are not caught in this method.
-                        var rm = RemoteModule.FromManifestFile(mName, targetDownloadedFolder);
+                        var rm = RemoteModule.FromManifestFile(mName, moduleManifestFn);
                         if (rm != null)
                             remoteModules.Add(rm);
                         else
-                            Logger.Log("Failed to load module from " + targetDownloadedFolder, Logger.LogMessageLevel.Info);
+                            Logger.Log("Failed to load module from " + moduleManifestFn, Logger.LogMessageLevel.Info);
                     }
                 }
 
