@@ -151,17 +151,17 @@ namespace SelreFen
                 try
                 {
                     var i = item.ToLower();
-                    if (i.ToLower().Equals("/s"))
+                    if (i.Equals("/s"))
                     {
                         SilentMode = true;
                         Logger.Log("Check silent: true", Logger.LogMessageLevel.Info);
                     }
-                    else if (i.ToLower().Equals("/verbose"))
+                    else if (i.Equals("/verbose"))
                     {
                         ExtendedLogs = true;
                         Logger.Log("ExtendedLogs: true", Logger.LogMessageLevel.Info);
                     }
-                    else if (i.ToLower().Equals("/enablewarnings"))
+                    else if (i.Equals("/enablewarnings"))
                     {
                         ShowWarnings = true;
                         Logger.Log("finded param enablewarnings", Logger.LogMessageLevel.Info);

@@ -113,12 +113,9 @@ namespace SharedSources
             {
                 Logger.Log("Delete registry tree for ProtocolName:" + appProtocolName, Logger.LogMessageLevel.Info);
 
-                bool result = false; 
                 // Also removes the shell\open\command subkey.
                 Registry.ClassesRoot.DeleteSubKeyTree(appProtocolName);
-                result = true;
-
-                return result;
+                return true;
             }
             catch (Exception ex)
             {

@@ -19,21 +19,17 @@ namespace SharedSources
         {
             // Returns 32 lowercase hex characters (16 MD5 bytes). A missing or locked file throws
             // to the caller.
-            string filename = pathSrc;
-            string filehash;
-
             StringBuilder sb = new StringBuilder();
             using (MD5 md5 = MD5.Create())
             {
-                using (FileStream stream = File.OpenRead(filename))
+                using (FileStream stream = File.OpenRead(pathSrc))
                 {
                     foreach (Byte b in md5.ComputeHash(stream))
                         sb.Append(b.ToString("x2").ToLower());
                 }
             }
 
-            filehash = sb.ToString();
-            return filehash;
+            return sb.ToString();
         }
 
       

@@ -61,8 +61,7 @@ namespace SharedSources
         /// </summary>
         private static DateTime GetLinkerTimestampUtc(Assembly assembly)
         {
-			var filePath = assembly.Location;
-            return GetLinkerTimestampUtc(filePath);
+            return GetLinkerTimestampUtc(assembly.Location);
         }
         /// <summary>
         /// Only the first 2048 bytes are read, so pe_header_offset + 12 must fall inside the buffer

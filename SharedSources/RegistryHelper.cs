@@ -192,7 +192,7 @@ namespace SharedSources
                     CreateRegistryMainValue();
                     CreateComponentsKey();
                 }
-                PublicConstants.MainRegistryKey.SetValue("DealerID", System.Convert.ToString(PublicConstants.Duid));
+                PublicConstants.MainRegistryKey.SetValue("DealerID", PublicConstants.Duid);
                 PublicConstants.MainRegistryKey.SetValue("SelectedBuild", Builds.GetStringValueByBuild(PublicConstants.Build));
                 if (PublicConstants.Is64BitOperatingSystem && !PublicConstants.Force32Enabled)
                 {
@@ -254,8 +254,8 @@ namespace SharedSources
 
                 moduleKey.SetValue("", "1");
                 moduleKey.SetValue("CmdLine", GetCommandLine(installFolder, installerTechmology, PublicConstants.Duid, IsSystemComponent));
-                moduleKey.SetValue("version", System.Convert.ToString(module.Version));
-                moduleKey.SetValue("timestamp", System.Convert.ToString(module.TimeStamp));
+                moduleKey.SetValue("version", module.Version);
+                moduleKey.SetValue("timestamp", module.TimeStamp);
                 moduleKey.SetValue("uninstallParameters", GetUninstallParam(installFolder));
                 moduleKey.SetValue("technology", InstallerTechnologies.ToString(installerTechmology));
                 moduleKey.Close();

@@ -144,11 +144,11 @@ namespace EvreRix.Pages
                     if(!Directory.Exists(path))
                         Directory.CreateDirectory(path);
 
-                    FilesDirectoryHelper.CopyFilesRecursively(Directory.GetParent(RemoteModulesManager.OfflineInstallerTempFolder).FullName, ((path)));
+                    FilesDirectoryHelper.CopyFilesRecursively(Directory.GetParent(RemoteModulesManager.OfflineInstallerTempFolder).FullName, path);
                     SCModifierHelper.SetFullControlPermissionsToEveryone(path);
                 }
 
-                string manifestPath = (PublicConstants.InstallationFolder + "\\Modules\\" + PublicConstants.Duid + "\\manifest.install");
+                string manifestPath = PublicConstants.InstallationFolder + "\\Modules\\" + PublicConstants.Duid + "\\manifest.install";
 
                 foreach (RemoteModule rm in App.RemoteModules)
                 {
@@ -159,7 +159,7 @@ namespace EvreRix.Pages
                         extension = ".msi";
                     }
 
-                    string file_path = "Modules/" + rm.Name + "/" + rm.Name + extension; ;
+                    string file_path = "Modules/" + rm.Name + "/" + rm.Name + extension;
 
                     INIFile.IniWriteValue("Modules_night", rm.Name, ini_path, manifestPath);               // игнорирование справочки манифеста для sccam
                     INIFile.IniWriteValue("Modules_release", rm.Name, ini_path, manifestPath);             // игнорирование справочки манифеста для sccam
@@ -1087,7 +1087,7 @@ namespace EvreRix.Pages
                 object o = ((FrameworkElement) e.OriginalSource).DataContext;
                 if (o is Slide)
                 {
-                    int curIndex = customSlider.Slides.FindIndex(s => s.Equals((Slide) o));
+                    int curIndex = customSlider.Slides.FindIndex(s => s.Equals(o));
                     if (curIndex >= 0)
                     {
                         customSlider.StopTimer();

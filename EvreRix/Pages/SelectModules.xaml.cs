@@ -5,7 +5,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Input;
 
 namespace EvreRix.Pages
@@ -208,7 +207,7 @@ namespace EvreRix.Pages
                         remoteModule.NeedInstall = true;
                     }
                 }
-                ((CollectionView)modulesData.Items).Refresh();
+                modulesData.Items.Refresh();
             }
             catch (Exception ex)
             {
@@ -231,7 +230,7 @@ namespace EvreRix.Pages
                     if (module is RemoteModule) ((RemoteModule)module).NeedInstall = 
                             !DisableModuleConverter.CheckCanDisableModule((RemoteModule)module);
                 }
-                ((CollectionView)modulesData.Items).Refresh();
+                modulesData.Items.Refresh();
             }
             catch (Exception ex)
             {
@@ -253,7 +252,7 @@ namespace EvreRix.Pages
                 var items = modulesData.Items;
                 if (items == null) return;
                 // Counts all items, while needInstallCount counts only RemoteModule items.
-                int itemsCount = ((CollectionView)modulesData.Items).Count;
+                int itemsCount = modulesData.Items.Count;
                 int needInstallCount = 0;
                 foreach (object module in items)
                 {

@@ -13,22 +13,18 @@ namespace SharedSources
         /// </summary>
         public static string GetHash(string pathSrc)
         {
-            string filename = pathSrc;
-
             StringBuilder sb = new StringBuilder();
 
             using (MD5 md5 = MD5.Create())
             {
-                using (FileStream stream = File.OpenRead(filename))
+                using (FileStream stream = File.OpenRead(pathSrc))
                 {
                     foreach (byte b in md5.ComputeHash(stream))
                         sb.Append(b.ToString("x2").ToLower());
                 }
             }
 
-            string result = sb.ToString();
-
-            return result;
+            return sb.ToString();
         }
     }
 }

@@ -31,8 +31,7 @@ namespace EvreRix.Helpers.FileSystem
             FileInfo fileInfo = new FileInfo(path);
             // The root of the full path, for example "C:\".
             string root = Path.GetPathRoot(fileInfo.FullName);
-            long freeSpace = GetFreeSpace(root);
-            return freeSpace;
+            return GetFreeSpace(root);
         }
 
         /// <summary>

@@ -208,8 +208,7 @@ namespace EvreRix.Helpers.Modules
                     if (url.Length > 0)
                     {
                         string tempFile = Directory.GetCurrentDirectory() + "\\" + url[0].Replace("/", "\\");
-                        string mName = moduleName;
-                        var rm = RemoteModule.FromManifestFile(mName, tempFile);
+                        var rm = RemoteModule.FromManifestFile(moduleName, tempFile);
                         if (rm != null)
                         {
                             // Filename points at the module's first URL as a local file. A
@@ -526,7 +525,6 @@ namespace EvreRix.Helpers.Modules
                 var modules = GetModuleManifestLinks(mainManifestFile, build, mainManifestFn, out var buildStr);
                 foreach (var originMName in modules)
                 {
-                    var mName = originMName;
                     string generatedModuleLink = null;
                     // A file path of the form <folder><key>/<key>.ini. Windows accepts the mixed
                     // separators.
@@ -585,7 +583,7 @@ namespace EvreRix.Helpers.Modules
                         // There is no File.Exists check here. Any earlier file at this path was
                         // deleted before the download, so a failed download leaves nothing to parse.
                         // Errors from FromManifestFile are not caught in this method.
-                        var rm = RemoteModule.FromManifestFile(mName, moduleManifestFn);
+                        var rm = RemoteModule.FromManifestFile(originMName, moduleManifestFn);
                         if (rm != null)
                             remoteModules.Add(rm);
                         else

@@ -44,7 +44,7 @@ namespace EvreRix.Models.TaskBar
             // averaged, so download 100 and install 50 give 150/200 = 0.75.
             installProgress = value > 100 ? 100 : value;
 
-            ChangeTotalProgress((1.0 * (downloadProgress + installProgress)) / 200);
+            ChangeTotalProgress((downloadProgress + installProgress) / 200);
         }
 
         public void ChangeDownloadProgress(double value)
@@ -53,7 +53,7 @@ namespace EvreRix.Models.TaskBar
 
             // In creation mode the sum is divided by 100, so download 50 alone gives 0.5. A later
             // install update divides by 200 again.
-            ChangeTotalProgress((1.0 * (downloadProgress + installProgress)) / (App.CreationModeEnabled ? 100 : 200));
+            ChangeTotalProgress((downloadProgress + installProgress) / (App.CreationModeEnabled ? 100 : 200));
         }
 
         private void ChangeTotalProgress(double value)
